@@ -22,4 +22,6 @@ public partial class invokethis: System.Workflow.Activities.SequentialWorkflowAc
         this.CanModifyActivities = false;
 
     }
+
+    private WFBuild.Activities.ConsoleWriteLineActivity consoleWriteLineActivity1;
 }

@@ -55,9 +55,8 @@ namespace WFBuild.Activities {
                         engine.BuildProjectFile(SolutionName, new string[] { "Rebuild" }, propGroup);
                     }
                     finally {
-                        // Shutdown runs even when the build throws, releasing the engine's
-                        // loggers.
-                        engine.Shutdown();
+                        // Runs even when the build throws, releasing the engine's loggers.
+                        engine.UnregisterAllLoggers();
                     }
                 }
             }

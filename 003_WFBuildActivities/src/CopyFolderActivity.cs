@@ -39,10 +39,8 @@ namespace WFBuild.Activities
             string[] folders = Directory.GetDirectories(sourceFolder);
             foreach (string folder in folders)
             { 
-                // The last backslash-separated part is the subfolder name, so "C:\src\bin" gives
-                // "bin".
-                string[] splittedFolder=folder.Split('\\');
-                string folderName=splittedFolder[splittedFolder.Length-1];
+                // The last part of the path is the subfolder name, so "C:\src\bin" gives "bin".
+                string folderName=Path.GetFileName(folder);
                 CopyFolder(folder, Path.Combine(outputFolder, folderName));
             }
 
