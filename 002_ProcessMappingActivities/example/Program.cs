@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Workflow.Activities;
+using System.Workflow.ComponentModel;
 using System.Workflow.Runtime;
 using ProcessMapping.Activities;
 
@@ -48,10 +49,15 @@ namespace ProcessMapping.HostExample
     }
 
     /// <summary>
-    /// A request is entered in the Request stage and then waits in the Approval stage.
+    /// A request is entered and saved in the Request stage and then waits in the Approval stage.
     /// </summary>
     class RequestWorkflow : StateMachineActivity
     {
+        /// <summary>
+        /// The database that the SaveRequest step writes to (see schema.sql).
+        /// </summary>
+        public static string ConnectionString;
+
         public RequestWorkflow()
         {
             Name = "RequestWorkflow";
@@ -79,6 +85,23 @@ namespace ProcessMapping.HostExample
             alert.WatchRoles = new string[] { "Manager" };
             alert.Form = "RequestForm";
 
+            SqlDatabase save = new SqlDatabase();
+            save.Name = "SaveRequest";
+            save.ConnectionString = ConnectionString;
+            save.CommandType = CommandType.Text;
+            save.CommandText = "INSERT INTO Requests (Requester, Amount, Comment) VALUES (@Requester, @Amount, @Comment)";
+            save.ExecuteDataset = false;
+            save.ParameterBindings.Add(new WorkflowParameterBinding("@Requester"));
+            save.ParameterBindings.Add(new WorkflowParameterBinding("@Amount"));
+            save.ParameterBindings.Add(new WorkflowParameterBinding("@Comment"));
+            // The values are taken from the workflow's variables when the step runs.
+            save.CommandExecuting += delegate
+            {
+                foreach (WorkflowParameterBinding binding in save.ParameterBindings)
+                    binding.Value = Variable[binding.ParameterName.Substring(1)];
+            };
+            save.CommandExecuted += delegate { Console.WriteLine("Saved the request: " + save.RowsAffected + " row"); };
+
             SetStateActivity toApproval = new SetStateActivity();
             toApproval.Name = "ToApproval";
             toApproval.TargetStateName = "Approval";
@@ -87,6 +110,7 @@ namespace ProcessMapping.HostExample
             onEnter.Name = "OnEnterRequest";
             onEnter.Activities.Add(enter);
             onEnter.Activities.Add(alert);
+            onEnter.Activities.Add(save);
             onEnter.Activities.Add(toApproval);
             request.Activities.Add(onEnter);
 
@@ -114,6 +138,12 @@ namespace ProcessMapping.HostExample
     {
         static int Main(string[] args)
         {
+            if (args.Length != 1)
+            {
+                Console.WriteLine("Usage: HostExample <SQL Server connection string>");
+                return 2;
+            }
+            RequestWorkflow.ConnectionString = args[0];
             ConsoleHost host = new ConsoleHost();
             WorkflowRuntime runtime = new WorkflowRuntime();
             runtime.AddService(host);
