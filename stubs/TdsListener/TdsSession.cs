@@ -57,6 +57,7 @@ namespace TdsListener
                 byte[] message;
                 while ((message = ReadMessage(out type)) != null)
                 {
+                    int start = type == SqlBatchPacket || type == RpcPacket ? SkipHeaders(message) : 0;
                     try
                     {
                         switch (type)
@@ -68,10 +69,10 @@ namespace TdsListener
                                 Login();
                                 break;
                             case SqlBatchPacket:
-                                Execute(Encoding.Unicode.GetString(message, SkipHeaders(message), message.Length - SkipHeaders(message)), null, false);
+                                Execute(Encoding.Unicode.GetString(message, start, message.Length - start), null, false);
                                 break;
                             case RpcPacket:
-                                ExecuteRpc(new TdsReader(message, SkipHeaders(message)));
+                                ExecuteRpc(new TdsReader(message, start));
                                 break;
                             case AttentionPacket:
                                 WriteDone(DoneToken, DoneAttention, 0, 0);
@@ -164,12 +165,12 @@ namespace TdsListener
 
         private void DescribeProcedure(string procedure)
         {
-            WriteColumns(ProcedureParameterColumns, ProcedureParameterTypes, new int[ProcedureParameterColumns.Length]);
+            int[] scales = new int[ProcedureParameterColumns.Length];
+            WriteColumns(ProcedureParameterColumns, ProcedureParameterTypes, scales);
             int count = 0;
             foreach (object[] row in Query(ProcedureParametersCommandText, procedure))
             {
-                string type = (string)row[2];
-                short sqlDbType = GetSqlDbType(type);
+                short sqlDbType = GetSqlDbType((string)row[2]);
                 // Longer than a SQL Server parameter holds: 0, which SqlClient takes as (max).
                 object length = null;
                 if (!(row[3] is DBNull))
@@ -177,7 +178,7 @@ namespace TdsListener
                     long maximum = Convert.ToInt64(row[3]);
                     length = maximum > (sqlDbType == 21 ? 8000 : 4000) ? 0 : (int)maximum;
                 }
-                WriteRow(ProcedureParameterTypes, new int[7], new object[]
+                WriteRow(ProcedureParameterTypes, scales, new object[]
                 {
                     row[0], GetParameterType((string)row[1]), sqlDbType, length,
                     row[4] is DBNull ? null : (object)Convert.ToInt16(row[4]), row[5] is DBNull ? null : (object)Convert.ToInt16(row[5]),
