@@ -147,6 +147,28 @@ public class ProcessMappingTests
     }
 
     [Fact]
+    public void UserActivityTakesCancelAndSubmitQueuedBeforeOrAfterItStarts()
+    {
+        TestSequence.Build = delegate(TestSequence flow)
+        {
+            flow.Variables = Variables();
+            flow.Activities.Add(Step("first"));
+            flow.Activities.Add(Step("cancelled"));
+            flow.Activities.Add(StepUsingVariables());
+        };
+        TestHost host = new TestHost().Start(typeof(TestSequence));
+        Assert.IsType<ActivityData>(host.WaitFor(1));
+        // Queued before their steps run: a Cancel, and a Submit that fails validation.
+        host.Enqueue("cancelled", UserActivityAction.Cancel);
+        host.Enqueue("step", UserActivityAction.Submit, new NameValue("Note", "x"));
+        host.Enqueue("first", UserActivityAction.Cancel);
+        Assert.Equal("Amount is required\n", host.WaitFor(2));
+        host.Enqueue("step", UserActivityAction.Submit, new NameValue("Amount", "5"));
+        Assert.Equal("", host.WaitFor(3));
+        Assert.Equal("completed", host.WaitFor(4));
+    }
+
+    [Fact]
     public void UserStagePostsAlertsAndMovesOnThroughItsEvent()
     {
         TestStateMachine.Build = delegate(TestStateMachine machine)
@@ -166,6 +188,7 @@ public class ProcessMappingTests
             alert.Message = "entered";
             alert.Form = "Form1";
             onStep.Activities.Add(alert);
+            onStep.Activities.Add(Step("check"));
             SetStateActivity toDone = new SetStateActivity();
             toDone.TargetStateName = "Done";
             onStep.Activities.Add(toDone);
@@ -178,6 +201,8 @@ public class ProcessMappingTests
         };
         TestHost host = new TestHost().Start(typeof(TestStateMachine));
         Assert.Equal("alert enter from First stage", host.WaitFor(1));
+        // Queued before its step runs.
+        host.Enqueue("check", UserActivityAction.Submit);
 
         host.Enqueue("step", UserActivityAction.Start);
         Assert.IsType<ActivityData>(host.WaitFor(2));
@@ -185,8 +210,9 @@ public class ProcessMappingTests
         Assert.Equal("", host.WaitFor(3));
         // The alert falls back to its qualified name, having no display name.
         Assert.Equal("alert entered from notify", host.WaitFor(4));
-        Assert.Equal("removed", host.WaitFor(5));
-        Assert.Equal("completed", host.WaitFor(6));
+        Assert.Equal("", host.WaitFor(5));
+        Assert.Equal("removed", host.WaitFor(6));
+        Assert.Equal("completed", host.WaitFor(7));
     }
 
     [Fact]

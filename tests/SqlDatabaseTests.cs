@@ -146,6 +146,10 @@ public class SqlDatabaseTests
         Assert.Equal(typeof(int), ((PropertyDescriptor)properties["@minimum"]).PropertyType);
         Assert.True(properties.Contains("@RETURN_VALUE"));
         Assert.True(properties.Contains("DataSet"));
+
+        SqlDatabase malformed = Database("malformed", CommandType.StoredProcedure, "SqlItemsOver");
+        malformed.ConnectionString = "not a connection string";
+        Assert.False(DesignerProperties(malformed).Contains("@minimum"));
     }
 
     class Context : ITypeDescriptorContext

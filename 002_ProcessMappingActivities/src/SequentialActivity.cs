@@ -45,6 +45,7 @@ namespace ProcessMapping.Activities
         /// </summary>
         protected override void Initialize(IServiceProvider provider)
         {
+            base.Initialize(provider);
             WorkflowQueue queue = ActivityHelper.CreateWorkflowQueue(provider, "GetWorkflowDataQueue");
             queue.QueueItemAvailable += new EventHandler<QueueEventArgs>(queue_QueueItemAvailable);
         }
@@ -54,14 +55,16 @@ namespace ProcessMapping.Activities
         /// </summary>
         protected override void Uninitialize(IServiceProvider provider)
         {
+            base.Uninitialize(provider);
             ActivityHelper.DeleteWorkflowQueue(provider, "GetWorkflowDataQueue");
         }
 
         /// <summary>
-        /// The queued item is ignored; only its arrival matters.
+        /// The queued item is taken off and ignored; only its arrival matters.
         /// </summary>
         void queue_QueueItemAvailable(object sender, QueueEventArgs e)
         {
+            ActivityHelper.CreateWorkflowQueue(sender as IServiceProvider, e.QueueName).Dequeue();
             ActivityHelper.SendWorkflowDataToClient(sender as IServiceProvider, this);            
         }
 

@@ -77,6 +77,12 @@ namespace ProcessMapping.Activities
                 catch (InvalidOperationException)
                 {
                 }
+                catch (ArgumentException)
+                {
+                }
+                catch (SqlException)
+                {
+                }
             }
         }
 
@@ -106,7 +112,7 @@ namespace ProcessMapping.Activities
             base.OnActivityChanged(e);
             if (e.Member != null)
             {
-                if (e.Member.Name == "CommandText" || e.Member.Name == "CommandType" || e.Member.Name == "ExecuteDataset")
+                if (e.Member.Name == "ConnectionString" || e.Member.Name == "CommandText" || e.Member.Name == "CommandType" || e.Member.Name == "ExecuteDataset")
                     TypeDescriptor.Refresh(e.Activity);
             }
         }

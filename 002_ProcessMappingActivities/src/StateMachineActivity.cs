@@ -51,6 +51,7 @@ namespace ProcessMapping.Activities
         /// </summary>
         protected override void Initialize(IServiceProvider provider)
         {
+            base.Initialize(provider);
             // The same queue name is used by SequentialActivity, so both workflow kinds answer the
             // same request.
             WorkflowQueue queue = ActivityHelper.CreateWorkflowQueue(provider, "GetWorkflowDataQueue");
@@ -62,15 +63,17 @@ namespace ProcessMapping.Activities
         /// </summary>
         protected override void Uninitialize(IServiceProvider provider)
         {
+            base.Uninitialize(provider);
             ActivityHelper.DeleteWorkflowQueue(provider, "GetWorkflowDataQueue");
         }
 
         /// <summary>
         /// The sender is used as the service provider for finding ISendData; the queued item itself
-        /// is ignored.
+        /// is taken off and ignored.
         /// </summary>
         void queue_QueueItemAvailable(object sender, QueueEventArgs e)
         {
+            ActivityHelper.CreateWorkflowQueue(sender as IServiceProvider, e.QueueName).Dequeue();
             ActivityHelper.SendWorkflowDataToClient(sender as IServiceProvider, this);
         }
 

@@ -277,9 +277,11 @@ namespace ProcessMapping.Activities
                     // again.
                     if (SubmitActivity(executionContext, (NameValue[])data.Data)=="")
                         return ActivityExecutionStatus.Closed;
+                    queue = EnsureQueueExists(executionContext);
+                    queue.QueueItemAvailable += new EventHandler<QueueEventArgs>(queue_QueueItemAvailable);
                     return ActivityExecutionStatus.Executing;
                 case UserActivityAction.Cancel:
-                    return ActivityExecutionStatus.Canceling;
+                    return ActivityExecutionStatus.Closed;
                 default:
                     throw new ActivityException("Unrecognised activity action - " + data.Action.ToString());
             }
@@ -303,7 +305,7 @@ namespace ProcessMapping.Activities
                         executionContext.CloseActivity();
                     break;
                 case UserActivityAction.Cancel:
-                    //do nothing, execute will have done that
+                    executionContext.CloseActivity();
                     break;
                 default:
                     throw new ActivityException("Unrecognised activity action - " + data.Action.ToString());

@@ -130,6 +130,21 @@ namespace System.Workflow.ComponentModel
             set { canModifyActivities = value; }
         }
 
+        /// <summary>
+        /// The runtime initializes the root only; each composite initializes its children.
+        /// </summary>
+        protected override void Initialize(IServiceProvider provider)
+        {
+            foreach (Activity child in activities)
+                child.RunInitialize(provider);
+        }
+
+        protected override void Uninitialize(IServiceProvider provider)
+        {
+            foreach (Activity child in activities)
+                child.RunUninitialize(provider);
+        }
+
         protected override ActivityExecutionStatus Execute(ActivityExecutionContext executionContext)
         {
             if (activities.Count == 0)
@@ -196,8 +211,9 @@ namespace System.Workflow.ComponentModel
         {
             child.status = ActivityExecutionStatus.Executing;
             ActivityExecutionStatus result = child.RunExecute(new ActivityExecutionContext(instance, child));
-            // Canceling ends the activity as cancelled; either way its parent goes on.
-            if (result == ActivityExecutionStatus.Closed || result == ActivityExecutionStatus.Canceling)
+            if (result != ActivityExecutionStatus.Executing && result != ActivityExecutionStatus.Closed)
+                throw new InvalidOperationException("Execute may only return Executing or Closed");
+            if (result == ActivityExecutionStatus.Closed)
                 new ActivityExecutionContext(instance, child).CloseActivity();
         }
 

@@ -148,8 +148,7 @@ namespace System.Workflow.Runtime
         {
             Post(delegate
             {
-                foreach (Activity activity in root.Descendants())
-                    activity.RunInitialize(ContextFor(activity));
+                root.RunInitialize(ContextFor(root));
                 new ActivityExecutionContext(this, root).ExecuteActivity(root);
             });
         }
@@ -187,8 +186,7 @@ namespace System.Workflow.Runtime
         internal void Complete()
         {
             ended = true;
-            foreach (Activity activity in root.Descendants())
-                activity.RunUninitialize(ContextFor(activity));
+            root.RunUninitialize(ContextFor(root));
             runtime.OnCompleted(this);
         }
 
