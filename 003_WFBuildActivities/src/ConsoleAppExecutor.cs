@@ -74,6 +74,7 @@ namespace WFBuild.Activities
             if (!useShellExecute) p.StandardOutput.ReadToEnd();
             // Exit code is never checked, so a failing tool does not stop the workflow.
             p.WaitForExit();
+            p.Close();
         }
     }
 }

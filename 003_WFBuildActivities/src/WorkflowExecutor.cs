@@ -24,8 +24,6 @@ namespace WFBuild.Activities
             workflowRuntime.StartRuntime();
             workflowRuntime.WorkflowCompleted += new EventHandler<WorkflowCompletedEventArgs>(workflowRuntime_WorkflowCompleted);
             workflowRuntime.WorkflowTerminated += new EventHandler<WorkflowTerminatedEventArgs>(workflowRuntime_WorkflowTerminated);
-            // The file stream and reader are never closed here, so the file stays open until they
-            // are collected.
             FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
             XmlTextReader reader = new XmlTextReader(fileStream);
             // Clearing the resolver stops the reader from fetching external resources named in the
@@ -43,14 +41,22 @@ namespace WFBuild.Activities
                 msg.AppendLine("Validation failed:");
                 foreach (ValidationError error in ex.Errors)
                     msg.AppendLine(error.ToString());
+                workflowRuntime.StopRuntime();
                 throw new Exception(msg.ToString());
+            }
+            finally
+            {
+                // Closing the reader closes the file stream too.
+                reader.Close();
             }
             wfGuid = instance.InstanceId;
             // The id and wait handle are set before Start so the event handlers can match this
             // instance and signal it.
             waitHandle = new AutoResetEvent(false); 
+            ex = null;
             instance.Start();
             waitHandle.WaitOne();
+            workflowRuntime.StopRuntime();
             // A termination recorded by the handler is rethrown on the calling thread.
             if (ex!=null) throw ex;
         }

@@ -62,6 +62,14 @@ namespace System.Workflow.Runtime
         }
 
         /// <summary>
+        /// Nothing to release: the runtime holds no threads of its own (see
+        /// DefaultWorkflowSchedulerService).
+        /// </summary>
+        public void StopRuntime()
+        {
+        }
+
+        /// <summary>
         /// The host's services, such as the interfaces marked ExternalDataExchange, found by type
         /// through every execution context.
         /// </summary>
