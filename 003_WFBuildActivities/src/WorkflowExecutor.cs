@@ -29,7 +29,7 @@ namespace WFBuild.Activities
             // Clearing the resolver stops the reader from fetching external resources named in the
             // file.
             reader.XmlResolver = null;
-            WorkflowInstance instance;
+            WorkflowInstance instance = null;
             try
             {
                 instance = workflowRuntime.CreateWorkflow(reader);
@@ -41,13 +41,14 @@ namespace WFBuild.Activities
                 msg.AppendLine("Validation failed:");
                 foreach (ValidationError error in ex.Errors)
                     msg.AppendLine(error.ToString());
-                workflowRuntime.StopRuntime();
                 throw new Exception(msg.ToString());
             }
             finally
             {
                 // Closing the reader closes the file stream too.
                 reader.Close();
+                // A definition that could not be loaded leaves nothing for the runtime to run.
+                if (instance == null) workflowRuntime.StopRuntime();
             }
             wfGuid = instance.InstanceId;
             // The id and wait handle are set before Start so the event handlers can match this
