@@ -46,7 +46,7 @@ namespace ProcessMapping.Activities
         protected override void Initialize(IServiceProvider provider)
         {
             base.Initialize(provider);
-            WorkflowQueue queue = ActivityHelper.CreateWorkflowQueue(provider, "GetWorkflowDataQueue");
+            WorkflowQueue queue = ActivityHelper.CreateWorkflowQueue(provider, Constants.GetWorkflowDataQueue);
             queue.QueueItemAvailable += new EventHandler<QueueEventArgs>(queue_QueueItemAvailable);
         }
 
@@ -56,7 +56,7 @@ namespace ProcessMapping.Activities
         protected override void Uninitialize(IServiceProvider provider)
         {
             base.Uninitialize(provider);
-            ActivityHelper.DeleteWorkflowQueue(provider, "GetWorkflowDataQueue");
+            ActivityHelper.DeleteWorkflowQueue(provider, Constants.GetWorkflowDataQueue);
         }
 
         /// <summary>

@@ -54,7 +54,7 @@ namespace ProcessMapping.Activities
             base.Initialize(provider);
             // The same queue name is used by SequentialActivity, so both workflow kinds answer the
             // same request.
-            WorkflowQueue queue = ActivityHelper.CreateWorkflowQueue(provider, "GetWorkflowDataQueue");
+            WorkflowQueue queue = ActivityHelper.CreateWorkflowQueue(provider, Constants.GetWorkflowDataQueue);
             queue.QueueItemAvailable += new EventHandler<QueueEventArgs>(queue_QueueItemAvailable);
         }
 
@@ -64,7 +64,7 @@ namespace ProcessMapping.Activities
         protected override void Uninitialize(IServiceProvider provider)
         {
             base.Uninitialize(provider);
-            ActivityHelper.DeleteWorkflowQueue(provider, "GetWorkflowDataQueue");
+            ActivityHelper.DeleteWorkflowQueue(provider, Constants.GetWorkflowDataQueue);
         }
 
         /// <summary>
