@@ -56,8 +56,7 @@ namespace ProcessMapping.Activities
                 SqlConnection cn = null;
                 try
                 {
-                    SqlCommand cmd;
-                    cmd = this.CreateCommand();
+                    SqlCommand cmd = this.CreateCommand();
                     cn = new SqlConnection(this.ConnectionString);
                     cmd.Connection = cn;
 
